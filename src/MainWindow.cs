@@ -323,7 +323,7 @@ internal sealed class MainWindow : Form {
         else {
             // Each corner arc uses a 22 px box at 96 DPI, scaled to 33 px at 144 DPI. Maximized
             // windows get no region, so they stay square.
-            float radius = 22F * DeviceDpi / 96F;
+            float radius = 22F * CurrentAutoScaleDimensions.Width / 96F;
             using System.Drawing.Drawing2D.GraphicsPath path = new();
             path.AddArc(0, 0, radius, radius, 180, 90);
             path.AddArc(Width - radius, 0, radius, radius, 270, 90);
@@ -357,11 +357,11 @@ internal sealed class MainWindow : Form {
             Point point = PointToClient(new Point((short)(m.LParam.ToInt64() & 0xffff), (short)((m.LParam.ToInt64() >> 16) & 0xffff)));
             // The resize band is at least 6 px and scales with DPI, giving 9 px at 144 DPI.
             // Corners are tested before edges, and resizing is offered only in the Normal state.
-            int border = Math.Max(6, DeviceDpi * 6 / 96);
+            int border = Math.Max(6, (int)CurrentAutoScaleDimensions.Width * 6 / 96);
             bool left = point.X < border, right = point.X >= Width - border, top = point.Y < border, bottom = point.Y >= Height - border;
             int hit = top && left ? htTopLeft : top && right ? htTopRight : bottom && left ? htBottomLeft : bottom && right ? htBottomRight : left ? htLeft : right ? htRight : top ? htTop : bottom ? htBottom : 0;
             if (hit != 0) {
-                m.Result = hit;
+                m.Result = (nint)hit;
                 return;
             }
         }
