@@ -13,7 +13,6 @@ internal static class PdfPrinter {
                 if (page < 0 || page > count) throw new ArgumentOutOfRangeException(nameof(page), $"O documento não tem a página {page}; ele tem {count} página(s).");
                 int next = page == 0 ? 1 : page, last = page == 0 ? count : page;
                 using PrintDocument document = new() { DocumentName = title, PrintController = new StandardPrintController() };
-                if (!document.PrinterSettings.IsValid) throw new InvalidPrinterException(document.PrinterSettings);
                 document.PrintPage += (_, e) => {
                     using MemoryStream png = new();
                     Conversion.SavePng(png, pdf, next - 1);

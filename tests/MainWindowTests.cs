@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Web.WebView2.Core;
 
 namespace ImobiControl.Desktop.Tests;
@@ -21,6 +22,25 @@ public sealed class MainWindowTests {
     }
 
     [Fact]
+    public void TitleBarDragsAndMaximizesAndTheEdgesResize() {
+        using PageServer server = new();
+        using MainWindow window = Ui.OpenConnected(server);
+        // The edges answer the resize hit test: the top-left corner is HTTOPLEFT (13).
+        System.Drawing.Point corner = window.PointToScreen(new(1, 1));
+        object[] hitTest = [Message.Create(window.Handle, 0x84, IntPtr.Zero, (IntPtr)((corner.Y << 16) | corner.X))];
+        typeof(MainWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, hitTest);
+        Assert.Equal((IntPtr)13, ((Message)hitTest[0]).Result);
+        Assert.NotNull(window.Region);
+        GradientPanel title = window.Controls.OfType<GradientPanel>().Single();
+        MethodInfo mouseDown = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        // A single click starts the drag through user32; a double click maximizes to the working
+        // area (Xvfb has no window manager to carry it out).
+        mouseDown.Invoke(title, [new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0)]);
+        mouseDown.Invoke(title, [new MouseEventArgs(MouseButtons.Left, 2, 10, 10, 0)]);
+        Assert.Equal(Screen.FromHandle(window.Handle).WorkingArea, typeof(Form).GetProperty("MaximizedBounds", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window));
+    }
+
+    [Fact]
     public void ErrorScreenThenRetryLoadsAgain() {
         int port = PageServer.FreePort();
         using MainWindow window = Ui.Open(new($"http://127.0.0.1:{port}/"));
@@ -32,6 +52,10 @@ public sealed class MainWindowTests {
         errorPanel.Controls.OfType<Button>().Single(button => button.Text == "Tentar novamente").PerformClick();
         Ui.WaitFor(() => Ui.Status(window) == "Conectado • 127.0.0.1");
         Assert.False(errorPanel.Visible);
+        // F5 loads again, and finds the server gone.
+        server.Dispose();
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, [new KeyEventArgs(Keys.F5)]);
+        Ui.WaitFor(() => errorPanel.Visible);
     }
 
     [Fact]

@@ -34,7 +34,6 @@ public sealed class PrintTests {
         Task<CoreWebView2?> popup = core.SimulateWindowOpenAsync("about:blank#imobicontrol-print");
         Ui.WaitFor(() => popup.IsCompleted);
         PrintWindow printWindow = Application.OpenForms.OfType<PrintWindow>().Single();
-        Assert.NotNull(popup.Result);
         Assert.Same(printWindow.Browser.CoreWebView2, popup.Result);
         popup.Result!.SimulateWindowClose();
         Ui.WaitFor(() => !Application.OpenForms.OfType<PrintWindow>().Any());
