@@ -10,7 +10,7 @@ internal static class PdfPrinter {
         try {
             await Task.Run(() => {
                 int count = Conversion.GetPageCount(pdf);
-                if (page < 0 || page > count) throw new ArgumentOutOfRangeException(nameof(page), $"O documento não tem a página {page}; ele tem {count} página(s).");
+                if (page < 0 || page > count) throw new InvalidDataException($"O documento não tem a página {page}; ele tem {count} página(s).");
                 int next = page == 0 ? 1 : page, last = page == 0 ? count : page;
                 using PrintDocument document = new() { DocumentName = title, PrintController = new StandardPrintController() };
                 document.PrintPage += (_, e) => {

@@ -78,7 +78,7 @@ public sealed class PrintTests {
         string pdf = Convert.ToBase64String(ThreePages);
         Assert.Equal(1, Conversion.GetPageCount(PrintedJob(() => core.SimulateWebMessage(Message(new { tipo = "imprimir-pdf", pdf, direto = true, pagina = 2 })))));
         Assert.Equal(3, Conversion.GetPageCount(PrintedJob(() => core.SimulateWebMessage(Message(new { tipo = "imprimir-pdf", pdf, direto = true })))));
-        Assert.StartsWith("Não foi possível imprimir o documento.\n\nO documento não tem a página 4", Ui.MessageBoxText(() => core.SimulateWebMessage(Message(new { tipo = "imprimir-pdf", pdf, direto = true, pagina = 4 })), 30));
+        Assert.Equal("Não foi possível imprimir o documento.\n\nO documento não tem a página 4; ele tem 3 página(s).", Ui.MessageBoxText(() => core.SimulateWebMessage(Message(new { tipo = "imprimir-pdf", pdf, direto = true, pagina = 4 })), 30));
     }
 
     [Fact]
