@@ -20,7 +20,10 @@ public sealed class PrintTests {
         byte[]? job = null;
         Ui.WaitFor(() => {
             string? file = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.pdf").Except(before).FirstOrDefault() : null;
-            try { job = file is not null && Conversion.GetPageCount(File.ReadAllBytes(file)) > 0 ? File.ReadAllBytes(file) : null; } catch (Exception) { }
+            try {
+                byte[]? bytes = file is null ? null : File.ReadAllBytes(file);
+                job = bytes is not null && Conversion.GetPageCount(bytes) > 0 ? bytes : null;
+            } catch (Exception) { }
             return job is not null;
         }, 120);
         return job!;

@@ -78,12 +78,11 @@ public class CoreWebView2NewWindowRequestedEventArgs : EventArgs {
 public class CoreWebView2ProcessFailedEventArgs : EventArgs { }
 
 public class CoreWebView2 {
-    private string title = "";
     internal CoreWebView2(CoreWebView2Environment environment) => Environment = environment;
     public CoreWebView2Environment Environment { get; }
     public CoreWebView2Settings Settings { get; } = new();
     public string Source { get; private set; } = "about:blank";
-    internal string DocumentTitle => title;
+    internal string DocumentTitle { get; private set; } = "";
     public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
     public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
     public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
@@ -95,7 +94,7 @@ public class CoreWebView2 {
 
     // Only document.title is answered, JSON-encoded as WebView2 returns script results.
     public Task<string> ExecuteScriptAsync(string javaScript) =>
-        Task.FromResult(javaScript == "document.title" ? JsonSerializer.Serialize(title, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }) : "null");
+        Task.FromResult(javaScript == "document.title" ? JsonSerializer.Serialize(DocumentTitle, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }) : "null");
 
     public async void Navigate(string uri) {
         // As in WebView2, NavigationStarting is raised after Navigate returns.
@@ -113,7 +112,7 @@ public class CoreWebView2 {
             using WebResponse response = await request.GetResponseAsync();
             using StreamReader reader = new(response.GetResponseStream());
             Match match = Regex.Match(await reader.ReadToEndAsync(), "<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            title = match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value).Trim() : "";
+            DocumentTitle = match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value).Trim() : "";
             Source = uri;
             NavigationCompleted?.Invoke(this, new(true, CoreWebView2WebErrorStatus.Unknown));
             return;
